@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Bt_Wpf
+{
+    public partial class App : Application
+    {
+    }
+}

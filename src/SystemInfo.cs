@@ -1,0 +1,6 @@
+namespace Bt_Wpf
+{
+    public class SystemInfo
+    {
+    }
+}
