@@ -49,7 +49,7 @@ namespace Bt_Wpf
             }
             catch
             {
-                _GpuCount = 0;
+                // the tool can't be run: no GPU counted
             }
         }
 
