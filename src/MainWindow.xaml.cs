@@ -111,6 +111,10 @@ namespace Bt_Wpf
                     _bNowIsAC = true;
                 }
             }
+            else
+            {
+                _bNowIsAC = 0 != SystemParameters.PowerLineStatus;
+            }
 
         }
 
