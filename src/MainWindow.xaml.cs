@@ -56,7 +56,7 @@ namespace Bt_Wpf
             PrevInstance();
 
             this.Hide();
-            if (0 == SystemParameters.PowerLineStatus)  //省電
+            if (SystemParameters.PowerLineStatus == System.Windows.PowerLineStatus.Offline)  //省電
             {
                 _bNowIsAC = false;
             }
@@ -97,13 +97,13 @@ namespace Bt_Wpf
         private  void  SystemEvents_PowerModeChanged(object  sender, Microsoft.Win32.PowerModeChangedEventArgs  e)
         {
             if (_PageIndex==2){
-                if (0 == SystemParameters.PowerLineStatus && _bNowIsAC)  //省電
+                if (SystemParameters.PowerLineStatus == System.Windows.PowerLineStatus.Offline && _bNowIsAC)  //省電
                 {
                     SetWMI.SetCommand2Outlog("FA:DC");
                     myServer.SendMessage("DC");
                     _bNowIsAC = false;
                 }
-                else if (0 != SystemParameters.PowerLineStatus && !_bNowIsAC)  //插電
+                else if (SystemParameters.PowerLineStatus != System.Windows.PowerLineStatus.Offline && !_bNowIsAC)  //插電
                 {
                     SetWMI.SetCommand2Outlog("FA:AC");
                     GetOcSetting();
@@ -113,7 +113,7 @@ namespace Bt_Wpf
             }
             else
             {
-                _bNowIsAC = 0 != SystemParameters.PowerLineStatus;
+                _bNowIsAC = SystemParameters.PowerLineStatus != System.Windows.PowerLineStatus.Offline;
             }
 
         }
