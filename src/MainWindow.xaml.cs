@@ -204,10 +204,10 @@ namespace Bt_Wpf
 
         private void MyServer_ReceiveEvent(string msg)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 CheckMsg(msg);
-            }));
+            });
 
         }
         private void CheckMsg(string msg)
@@ -269,7 +269,7 @@ namespace Bt_Wpf
 
         private void MyServer_ConnectStatusEvent(string status)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 Console.WriteLine(status);
                 if (status.Contains("Client Connected") )
@@ -286,7 +286,7 @@ namespace Bt_Wpf
                     myServer.SetListenStart();
                 }
 
-            }));
+            });
         }
 
 
