@@ -511,9 +511,9 @@ namespace Bt_Wpf
         public static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retStr, int bufferSize, string filePath);
 
 
-        private async void OpenBtSetting()        {            {
-                await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
-            }
+        private async void OpenBtSetting()
+        {
+            await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)
