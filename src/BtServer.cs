@@ -30,7 +30,7 @@ namespace Bt_Wpf
         bool _bDisconnect;
 
         // true after the radio went off, until SetListenStart runs again
-        public bool GetDisconnectSttus
+        public bool GetDisconnectStatus
         {
             get { return _bDisconnect; }
         }

@@ -281,7 +281,7 @@ namespace Bt_Wpf
                     SetWMI.SetCommand2Outlog("Arg001^302");
                 }
 
-                if (!myServer.GetDisconnectSttus)
+                if (!myServer.GetDisconnectStatus)
                 {
                     myServer.SetListenStart();
                 }
